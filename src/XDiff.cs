@@ -147,7 +147,7 @@ namespace XANXDiff
 		{
 			string cDocHolder = localroot + @"\private\external\wix\cDoc.exe";
 			ProcessStartInfo xGenRunner = new ProcessStartInfo(cDocHolder);
-			xGenRunner.Arguments = safeAssemblyDir + @"\*.dll /Out:" + outPathAndFileName;
+			xGenRunner.Arguments = "\"" + safeAssemblyDir + "\\*.dll\" /Out:\"" + outPathAndFileName + "\"";
 			xGenRunner.CreateNoWindow = true;
 			xGenRunner.RedirectStandardOutput = true;
 			xGenRunner.RedirectStandardError = true;
