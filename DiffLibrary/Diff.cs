@@ -38,9 +38,7 @@ namespace DiffLibrary
 			foreach (XmlNode topic in xgen.SelectNodes("xgen/topic"))
 			{
 				string id = topic.Attributes["id"].Value;
-				if (documented.ContainsKey(id))
-					documented.Remove(id);
-				else
+				if (!documented.Remove(id))
 					m_Undocumented.Add(id);
 			}
 
