@@ -39,6 +39,7 @@ namespace XANXDiff
 			catch(XmlException)
 			{
 				Error("Cannot load XANX target file - XML exception.");
+				return;
 			}
 
 			
@@ -118,8 +119,8 @@ namespace XANXDiff
 							}
 
 
-							CDocAssemblies(safeAssemblyPath, assemblyInfoPathAndFileName,local_root_dir);
-							XGenManifest(assemblyInfoPathAndFileName, xGenOutPath, node.Attributes["name"].Value,local_root_dir);
+							if (!CDocAssemblies(safeAssemblyPath, assemblyInfoPathAndFileName,local_root_dir) || !XGenManifest(assemblyInfoPathAndFileName, xGenOutPath, node.Attributes["name"].Value,local_root_dir))
+								continue;
 							Console.WriteLine("\tCreating differencing report...");
 							Diff difftool = new Diff();
 							if(difftool.DifferenceDocs(xanxFileList,xGenOutPath + @"\xgen.xml",xdk_relative_dir+@"\build\xslt\base\fileinfo.xsl"))
@@ -143,7 +144,7 @@ namespace XANXDiff
 			}
 		}
 
-		private static void CDocAssemblies(string safeAssemblyDir, string outPathAndFileName,string localroot)
+		private static bool CDocAssemblies(string safeAssemblyDir, string outPathAndFileName,string localroot)
 		{
 			string cDocHolder = localroot + @"\private\external\wix\cDoc.exe";
 			ProcessStartInfo xGenRunner = new ProcessStartInfo(cDocHolder);
@@ -155,6 +156,8 @@ namespace XANXDiff
 
 			using (Process x = Process.Start(xGenRunner))
 			{
+				x.BeginOutputReadLine();
+				x.BeginErrorReadLine();
 				StupidTypeWriterText cDocTypeText = new StupidTypeWriterText( NewRandomText(), 90000000000);
 				long currTime = DateTime.Now.Ticks;
 				Console.Write("\n\t");
@@ -162,6 +165,7 @@ namespace XANXDiff
 				{
 					long ticksElapsed = DateTime.Now.Ticks - currTime;
 					cDocTypeText.Update(ticksElapsed);
+					currTime += ticksElapsed;
 					if (cDocTypeText.IsDone())
 						cDocTypeText.Reset(NewRandomText());
 				}
@@ -171,10 +175,11 @@ namespace XANXDiff
 					Error("cDoc.exe process returned error code: " + x.ExitCode + Environment.NewLine);
 				}
 				else
-					return;
+					return true;
 
 				x.Close();
 			}
+			return false;
 		}
 
 
@@ -185,7 +190,7 @@ namespace XANXDiff
 
 
 
-		private static void XGenManifest(string cDocOutPath, string xGenOutPath, string targetsName, string localroot)
+		private static bool XGenManifest(string cDocOutPath, string xGenOutPath, string targetsName, string localroot)
 		{
 			string cDocHolder = localroot + @"\public\raw\bin\AnyCPU\Xanx.Build.XGen.exe";
 			ProcessStartInfo cDocRunner = new ProcessStartInfo(cDocHolder);
@@ -197,6 +202,8 @@ namespace XANXDiff
 						
 			using (Process x = Process.Start(cDocRunner))
 			{				
+				x.BeginOutputReadLine();
+				x.BeginErrorReadLine();
 				while (!x.HasExited)
 				{
 				}
@@ -206,10 +213,11 @@ namespace XANXDiff
 					Error("xGen.exe process returned error code: " + x.ExitCode + Environment.NewLine);
 				}
 				else
-					return;
+					return true;
 
 				x.Close();
 			}
+			return false;
 		}
 
 		private static void ScanDirectoryForRef(string refDir, ref List<string> list)
@@ -238,7 +246,14 @@ namespace XANXDiff
 			// check for existence of xanx node
 			XmlDocument xDoc = new XmlDocument();
 			xDoc.XmlResolver = null;
-			xDoc.Load(fileToCheck);
+			try
+			{
+				xDoc.Load(fileToCheck);
+			}
+			catch(XmlException)
+			{
+				return false;
+			}
 			
 			XmlNode xNode = xDoc.SelectSingleNode("xanx/syntax");
 			if (null == xNode) return false;

@@ -45,6 +45,36 @@ namespace XDiff.Tests
 			Assert.Empty(Directory.GetFileSystemEntries(localRoot));
 		}
 
+		[Fact]
+		public void RunWritesNoReportWhenCDocOrXGenFails()
+		{
+			string localRoot = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			string binDir = localRoot + "/public/raw/bin/AnyCPU/";
+			string wixDir = localRoot + "/private/external/wix/";
+			string diffDir = localRoot + "/Public/Docs/Built/DiffLibrary/Diff/";
+			Directory.CreateDirectory(binDir);
+			Directory.CreateDirectory(wixDir);
+			Directory.CreateDirectory(diffDir + "XGen");
+			File.WriteAllText(diffDir + "XGen/xgen.xml", "<xgen build=\"DiffLibrary\"/>");
+			File.Copy(m_Root + "out/public/raw/bin/AnyCPU/DiffLibrary.dll", binDir + "DiffLibrary.dll");
+			File.Copy(m_Root + "out/public/raw/bin/AnyCPU/Xanx.Build.XGen.exe", binDir + "Xanx.Build.XGen.exe");
+
+			WriteNoisyFailingTool(wixDir + "cDoc.exe");
+			Assert.Contains("cDoc.exe process returned error code: 1", RunXDiff(localRoot, m_Root + "example"));
+			Assert.False(File.Exists(diffDir + "DiffReport.html"));
+
+			File.Copy(m_Root + "out/private/external/wix/cDoc.exe", wixDir + "cDoc.exe", true);
+			WriteNoisyFailingTool(binDir + "Xanx.Build.XGen.exe");
+			Assert.Contains("xGen.exe process returned error code: 1", RunXDiff(localRoot, m_Root + "example"));
+			Assert.False(File.Exists(diffDir + "DiffReport.html"));
+		}
+
+		private static void WriteNoisyFailingTool(string path)
+		{
+			File.WriteAllText(path, "#!/bin/sh\nseq 100000\nexit 1\n");
+			Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+		}
+
 		private static string RunXDiff(string localRoot, string docteamBaseDir)
 		{
 			ProcessStartInfo xDiffRunner = new ProcessStartInfo("mono", "\"" + m_Root + "out/public/raw/bin/AnyCPU/XDiff.exe\"");
@@ -56,8 +86,11 @@ namespace XDiff.Tests
 
 			using (Process x = Process.Start(xDiffRunner))
 			{
+				bool exited = x.WaitForExit(60000);
+				if (!exited)
+					x.Kill();
+				Assert.True(exited);
 				string output = x.StandardOutput.ReadToEnd();
-				x.WaitForExit();
 				Assert.Equal(0, x.ExitCode);
 				return output;
 			}
