@@ -147,14 +147,14 @@ namespace XANXDiff
 		private static bool CDocAssemblies(string safeAssemblyDir, string outPathAndFileName,string localroot)
 		{
 			string cDocHolder = localroot + @"\private\external\wix\cDoc.exe";
-			ProcessStartInfo xGenRunner = new ProcessStartInfo(cDocHolder);
-			xGenRunner.Arguments = "\"" + safeAssemblyDir + "\\*.dll\" /Out:\"" + outPathAndFileName + "\"";
-			xGenRunner.CreateNoWindow = true;
-			xGenRunner.RedirectStandardOutput = true;
-			xGenRunner.RedirectStandardError = true;
-			xGenRunner.UseShellExecute = false;
+			ProcessStartInfo cDocRunner = new ProcessStartInfo(cDocHolder);
+			cDocRunner.Arguments = "\"" + safeAssemblyDir + "\\*.dll\" /Out:\"" + outPathAndFileName + "\"";
+			cDocRunner.CreateNoWindow = true;
+			cDocRunner.RedirectStandardOutput = true;
+			cDocRunner.RedirectStandardError = true;
+			cDocRunner.UseShellExecute = false;
 
-			using (Process x = Process.Start(xGenRunner))
+			using (Process x = Process.Start(cDocRunner))
 			{
 				x.BeginOutputReadLine();
 				x.BeginErrorReadLine();
@@ -192,15 +192,15 @@ namespace XANXDiff
 
 		private static bool XGenManifest(string cDocOutPath, string xGenOutPath, string targetsName, string localroot)
 		{
-			string cDocHolder = localroot + @"\public\raw\bin\AnyCPU\Xanx.Build.XGen.exe";
-			ProcessStartInfo cDocRunner = new ProcessStartInfo(cDocHolder);
-			cDocRunner.Arguments = "-c \"" + cDocOutPath + "\" -o \"" + xGenOutPath + "\" -b " + targetsName + " -d whatever";
-			cDocRunner.CreateNoWindow = true;
-			cDocRunner.RedirectStandardOutput = true;
-			cDocRunner.RedirectStandardError = true;
-			cDocRunner.UseShellExecute = false;
+			string xGenHolder = localroot + @"\public\raw\bin\AnyCPU\Xanx.Build.XGen.exe";
+			ProcessStartInfo xGenRunner = new ProcessStartInfo(xGenHolder);
+			xGenRunner.Arguments = "-c \"" + cDocOutPath + "\" -o \"" + xGenOutPath + "\" -b " + targetsName + " -d whatever";
+			xGenRunner.CreateNoWindow = true;
+			xGenRunner.RedirectStandardOutput = true;
+			xGenRunner.RedirectStandardError = true;
+			xGenRunner.UseShellExecute = false;
 						
-			using (Process x = Process.Start(cDocRunner))
+			using (Process x = Process.Start(xGenRunner))
 			{				
 				x.BeginOutputReadLine();
 				x.BeginErrorReadLine();
